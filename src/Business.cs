@@ -1,4 +1,3 @@
-using HslCommunication.Core.Device;
 using HslCommunication.Profinet.Siemens;
 
 namespace S7VirtualServerConsole

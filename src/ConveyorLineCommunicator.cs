@@ -1,6 +1,4 @@
 using HslCommunication.Core;
-using HslCommunication.Core.Device;
-using HslCommunication.Profinet.Omron;
 using HslCommunication.Profinet.Siemens;
 using Newtonsoft.Json;
 using S7VirtualServerConsole;

@@ -11,7 +11,12 @@ namespace S7VirtualServerConsole
         /// The block name includes a two-character prefix before its number.
         /// </summary>
         public string DBBlock { get; set; }
-        public Int32 Offset { get; set; }
+
+        /// <summary>
+        /// Decimal, so an offset like 2.1 can give a byte and a bit.
+        /// </summary>
+        public decimal Offset { get; set; }
+
         public string DataType { get; set; }
         public string GroupKey { get; set; }
         public string Key { get; set; }

@@ -1,9 +1,7 @@
 using System;
-using HslCommunication.Profinet.Omron;
 using Newtonsoft.Json;
 using HslCommunication.Profinet.Siemens;
 using HslCommunication.Core;
-using HslCommunication.Core.Device;
 using HslCommunication;
 
 namespace S7VirtualServerConsole

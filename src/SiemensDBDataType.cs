@@ -71,17 +71,4 @@ namespace S7VirtualServerConsole
             return typeCode;
         }
     }
-
-    public class DBConfig  
-    {
-        public string Key { get; set; }
-        public string DBBlock { get; set; }
-
-        /// <summary>
-        /// Decimal, so an offset like 2.1 can give a byte and a bit.
-        /// </summary>
-        public decimal Offset { get; set; }
-
-        public string DataType { get; set; }
-    }
 }

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using HslCommunication;
 using HslCommunication.Core;
-using HslCommunication.Profinet.Omron;
 using HslCommunication.Profinet.Siemens;
 using Newtonsoft.Json;
 using Timer = System.Timers.Timer;
