@@ -146,37 +146,27 @@ namespace HslCommunication.Profinet.Siemens
 
         public OperateResult Write(string address, short value)
         {
-            var buffer = new byte[2];
-            BinaryPrimitives.WriteInt16BigEndian(buffer, value);
-            return Write(address, buffer);
+            return Write(address, BigEndian(2, b => BinaryPrimitives.WriteInt16BigEndian(b, value)));
         }
 
         public OperateResult Write(string address, ushort value)
         {
-            var buffer = new byte[2];
-            BinaryPrimitives.WriteUInt16BigEndian(buffer, value);
-            return Write(address, buffer);
+            return Write(address, BigEndian(2, b => BinaryPrimitives.WriteUInt16BigEndian(b, value)));
         }
 
         public OperateResult Write(string address, int value)
         {
-            var buffer = new byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(buffer, value);
-            return Write(address, buffer);
+            return Write(address, BigEndian(4, b => BinaryPrimitives.WriteInt32BigEndian(b, value)));
         }
 
         public OperateResult Write(string address, uint value)
         {
-            var buffer = new byte[4];
-            BinaryPrimitives.WriteUInt32BigEndian(buffer, value);
-            return Write(address, buffer);
+            return Write(address, BigEndian(4, b => BinaryPrimitives.WriteUInt32BigEndian(b, value)));
         }
 
         public OperateResult Write(string address, float value)
         {
-            var buffer = new byte[4];
-            BinaryPrimitives.WriteSingleBigEndian(buffer, value);
-            return Write(address, buffer);
+            return Write(address, BigEndian(4, b => BinaryPrimitives.WriteSingleBigEndian(b, value)));
         }
 
         public OperateResult Write(string address, bool value)
@@ -214,6 +204,16 @@ namespace HslCommunication.Profinet.Siemens
         {
             var parts = address.Substring(2).Split('.');
             return (int.Parse(parts[0]), int.Parse(parts[1]), parts.Length > 2 ? int.Parse(parts[2]) : 0);
+        }
+
+        /// <summary>
+        /// A buffer of the length, filled by the big-endian write.
+        /// </summary>
+        private static byte[] BigEndian(int length, Action<byte[]> write)
+        {
+            var buffer = new byte[length];
+            write(buffer);
+            return buffer;
         }
 
         private OperateResult<T> Read<T>(string address, int length, Func<byte[], T> convert)
