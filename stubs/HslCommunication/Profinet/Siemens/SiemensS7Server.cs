@@ -192,8 +192,7 @@ namespace HslCommunication.Profinet.Siemens
                 var text = Encoding.UTF8.GetBytes(value);
                 int max = header[0] == 0 ? Math.Min(text.Length, 254) : header[0];
                 int length = Math.Min(text.Length, max);
-                var buffer = new byte[] { (byte)max, (byte)length }.Concat(text.Take(length)).ToArray();
-                return new OperateResult { IsSuccess = Access(block, start, buffer, true) == Fine };
+                return Write(address, new byte[] { (byte)max, (byte)length }.Concat(text.Take(length)).ToArray());
             }
         }
 
