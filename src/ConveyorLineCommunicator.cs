@@ -90,7 +90,7 @@ namespace S7VirtualServerConsole
                             var offset =(staions[temp+1]-101)*50;
                             var currentStation = (staions[temp] - 101) * 50;
                             var dataNext = s7NetServer.ReadCustomer<DeviceCommand>(ReadDBBlock + "." + offset.ToString()).Content;
-                            var Srcdev = s7NetServer.ReadCustomer<DeviceCommand>(WriteDBBlock + "." + currentStation.ToString()).Content;
+                            var Srcdev = s7NetServer.ReadCustomer<DeviceCommand>(ReadDBBlock + "." + currentStation.ToString()).Content;
                             if (dataNext.InteractiveSignal == 0 && Srcdev.InteractiveSignal == 5)
                             {
                                 Console.WriteLine(offset);

@@ -80,10 +80,10 @@ namespace S7VirtualServerConsole.Tests
             WriteTask(601, "2-1-1", "1-1-1");
             Assert.True(WaitFor(() => Station("DB80", 110).InteractiveSignal == 0, 10));
             Assert.True(WaitFor(() => Station("DB80", 101).InteractiveSignal == 4, 10));
+            Line.WriteCustomer("DB90.0", new DeviceCommand { InteractiveSignal = 4, Barcode = "BOX7", TargetAddress = 103, TaskNum = 601 });
             Assert.True(WaitFor(() => Station("DB80", 102).InteractiveSignal == 5, 10));
             Reset();
 
-            Line.WriteCustomer("DB90.50", new DeviceCommand { InteractiveSignal = 5, Barcode = "BOX7", TargetAddress = 103, TaskNum = 601 });
             Assert.True(WaitFor(() => Station("DB80", 103).InteractiveSignal == 6, 10));
             var watch = Stopwatch.StartNew();
             var last = Station("DB80", 103);
