@@ -377,6 +377,9 @@ namespace S7VirtualServerConsole
                     // A char is written as its 16-bit code unit.
                     s7NetServer.Write(address, (UInt16)Convert.ToChar(value));
                     break;
+                case TypeCode.Object when value is Byte[] bytes:
+                    s7NetServer.Write(address, bytes);
+                    break;
 
             }
         }
