@@ -35,7 +35,6 @@ namespace S7VirtualServerConsole
             PropertyInfo[] props = GetType().GetProperties().Where(x => x.CanWrite).ToArray();
             foreach (PropertyInfo propertyInfo in props)
             {
-                object value = propertyInfo.GetValue(this);
                 TypeCode propertyTypeCode = Type.GetTypeCode(propertyInfo.PropertyType);
                 switch (propertyTypeCode)
                 {
@@ -105,15 +104,13 @@ namespace S7VirtualServerConsole
                         index += 4;
                         break;
                     case TypeCode.String:
-                        ushort _len = 28;
-
                         // Byte index+1 holds the actual length, and the text starts after the two
                         // header bytes.
                         propertyInfo.SetValue(this, Encoding.Default.GetString(Content,index+2,Content[index+1]));
 
                         // The index always advances by the full 28 bytes, whatever the actual
                         // length is.
-                        index += _len;
+                        index += 28;
                         break;
                     default:
                         throw new NotSupportedException("Unsupported primitive type: " + propertyInfo.PropertyType);
