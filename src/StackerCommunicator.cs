@@ -97,9 +97,9 @@ namespace S7VirtualServerConsole
                     // current task number, but only when the crane is not already in standby.
                     if (workType == 5)
                     {
-                        if (workStatue != 0)
+                        if (workStatue != (byte)StackerCraneWorkStatus.Standby)
                         {
-                            Set(workDb, 0);
+                            Set(workDb, (int)StackerCraneWorkStatus.Standby);
 
                             //没有交互完就被重置 有问题不处理
                             var currentTaskNumDb = dBConfigs.FirstOrDefault(x => x.Key == "CurrentTaskNum");
@@ -111,14 +111,14 @@ namespace S7VirtualServerConsole
 
                     // Status 6 or higher means the task is finished, and it stays there until a
                     // client writes work type 5.
-                    if (workStatue >= 6)
+                    if (workStatue >= (byte)StackerCraneWorkStatus.WorkCompleted)
                     {
                         continue;
                     }
 
 
                     //PLC 待机中
-                    if (workStatue == 0)
+                    if (workStatue == (byte)StackerCraneWorkStatus.Standby)
                     {
                         // Every DBName member that has a matching key is logged once, at the start
                         // of a task. Members without a config entry are skipped silently.
