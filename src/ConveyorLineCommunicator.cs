@@ -87,13 +87,13 @@ namespace S7VirtualServerConsole
                         {
                             // Goods move only when the next station reports 0 (empty) and the
                             // current one reports 5 (loaded).
-                            var offset =(staions[temp+1]-101)*50;
-                            var currentStation = (staions[temp] - 101) * 50;
-                            var dataNext = s7NetServer.ReadCustomer<DeviceCommand>(ReadDBBlock + "." + offset.ToString()).Content;
-                            var Srcdev = s7NetServer.ReadCustomer<DeviceCommand>(ReadDBBlock + "." + currentStation.ToString()).Content;
+                            var nextOffset =(staions[temp+1]-101)*50;
+                            var currentOffset = (staions[temp] - 101) * 50;
+                            var dataNext = s7NetServer.ReadCustomer<DeviceCommand>(ReadDBBlock + "." + nextOffset.ToString()).Content;
+                            var Srcdev = s7NetServer.ReadCustomer<DeviceCommand>(ReadDBBlock + "." + currentOffset.ToString()).Content;
                             if (dataNext.InteractiveSignal == 0 && Srcdev.InteractiveSignal == 5)
                             {
-                                Console.WriteLine(offset);
+                                Console.WriteLine(nextOffset);
                                 DeviceCommand tartgetDev = new DeviceCommand()
                                 {
                                     InteractiveSignal = 5,
@@ -117,9 +117,9 @@ namespace S7VirtualServerConsole
 
                                 // The next station is written before the current one is cleared,
                                 // so the goods are never absent from both for a moment.
-                                s7NetServer.WriteCustomer<DeviceCommand>(ReadDBBlock + "." + offset.ToString(), tartgetDev); 
+                                s7NetServer.WriteCustomer<DeviceCommand>(ReadDBBlock + "." + nextOffset.ToString(), tartgetDev); 
                                 Thread.Sleep(new Random().Next(500,1000));
-                                s7NetServer.Write(ReadDBBlock + "." + currentStation.ToString(),(short)0);
+                                s7NetServer.Write(ReadDBBlock + "." + currentOffset.ToString(),(short)0);
                                 ClearData(staions[temp]);
                             }
 
